@@ -154,7 +154,7 @@ namespace SnmpEnablerEngine
         {
             try
             {
-                if (this.ExecutionType == CommandExecutorType.PsExec)
+                if (this.ExecutionType == CommandExecutorType.PSE)
                 {
                     _exec = new PsExecCommandExecutor(this.DeviceInfo, this.PSexecPath, this.RemoteProcessTimeout);
                 }
@@ -502,7 +502,7 @@ namespace SnmpEnablerEngine
 
         private int RunInstallation(bool serviceOnly)
         {            
-            if (this.ExecutionType == CommandExecutorType.PsExec)
+            if (this.ExecutionType == CommandExecutorType.PSE)
             {
                 _exec = new PsExecCommandExecutor(this.DeviceInfo, this.PSexecPath, this.RemoteProcessTimeout);
             }
