@@ -53,7 +53,7 @@ namespace SnmpEnabler.Controls
 		{
 			get
 			{
-				IEnumerable<string> failedIps = allItems.Where<ProcessLogEntry>(failedIpsEntries => failedIpsEntries.Status == ProcessLogStatus.LoginFailed || failedIpsEntries.Status == ProcessLogStatus.SnmpConfigurationFailed || failedIpsEntries.Status == ProcessLogStatus.SnmpStartFailed || failedIpsEntries.Status == ProcessLogStatus.Error || failedIpsEntries.Status == ProcessLogStatus.NotResponding).Select<ProcessLogEntry, string>(failedIpsEntries => failedIpsEntries.IP);
+				IEnumerable<string> failedIps = allItems.Where<ProcessLogEntry>(failedIpsEntries => failedIpsEntries.Status == ProcessLogStatus.LoginFailed || failedIpsEntries.Status == ProcessLogStatus.ConfiguringFailed || failedIpsEntries.Status == ProcessLogStatus.StartingFailed || failedIpsEntries.Status == ProcessLogStatus.Failed || failedIpsEntries.Status == ProcessLogStatus.NotResponding).Select<ProcessLogEntry, string>(failedIpsEntries => failedIpsEntries.IP);
 				List<string> failedIPs = new List<string>(failedIps);
 
 				return failedIPs;
@@ -149,7 +149,7 @@ namespace SnmpEnabler.Controls
 							showedItems.RemoveAt(0);
 							showedItems.RemoveAt(1);
 
-							if (string.IsNullOrEmpty(showedItems[0].IP) && showedItems[0].Status == ProcessLogStatus.CancelRequested && showedItems[0].Message == "Canceling...")
+							if (string.IsNullOrEmpty(showedItems[0].IP) && showedItems[0].Status == ProcessLogStatus.Note && showedItems[0].Message == "Canceling...")
 							{
 								ProcessLogEntry item1 = showedItems[0];
 								item1.Message = "Canceled";
@@ -296,16 +296,14 @@ namespace SnmpEnabler.Controls
 			{
 				switch (entry.Status)
 				{
-					case ProcessLogStatus.Configured:
+					case ProcessLogStatus.OK:
 						entry.Message = "SNMP service started and configured";
-						break;
-					case ProcessLogStatus.Installed:
 						break;
 					case ProcessLogStatus.LoginFailed:
 						break;
-					case ProcessLogStatus.SnmpStartFailed:
+					case ProcessLogStatus.StartingFailed:
 						break;
-					case ProcessLogStatus.SnmpConfigurationFailed:
+					case ProcessLogStatus.ConfiguringFailed:
 						break;
 				}
 			}

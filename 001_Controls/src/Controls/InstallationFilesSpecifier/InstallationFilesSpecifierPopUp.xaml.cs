@@ -34,7 +34,7 @@ namespace SnmpEnabler.Controls.InstallationFilesSpecifier
 
         private bool _wasLoaded;
         private IEnumerable _existingItems;
-        private WindowsServicePackVersion _spFromEdit = WindowsServicePackVersion.AllServicePacks;
+        private WindowsServicePackVersion _spFromEdit = WindowsServicePackVersion.None;
         private WindowsVersion _osFromEdit;
         private bool _isEditMode;
 
@@ -122,7 +122,7 @@ namespace SnmpEnabler.Controls.InstallationFilesSpecifier
             Array spArray = Enum.GetValues(typeof(WindowsServicePackVersion));
             foreach (WindowsVersion osTemp in osArray)
             {
-                if (osTemp != WindowsVersion.None)
+                if (osTemp != WindowsVersion.Undefined)
                 {
                     if (!_isEditMode)
                     {

@@ -17,11 +17,11 @@ namespace SnmpEnabler.Controls.Helpers
                     break;
                 case FilterType.FailedOnly:
                     filteredItems = unfilteredItems.Where(processLogEntries =>
-                            processLogEntries.Status == ProcessLogStatus.FailedToInstall ||
+                            processLogEntries.Status == ProcessLogStatus.Failed ||
                             processLogEntries.Status == ProcessLogStatus.NotResponding ||
                             processLogEntries.Status == ProcessLogStatus.LoginFailed   ||
-                            processLogEntries.Status == ProcessLogStatus.SnmpConfigFailed ||
-                            processLogEntries.Status == ProcessLogStatus.SnmpStartFailed);
+                            processLogEntries.Status == ProcessLogStatus.ConfiguringFailed ||
+                            processLogEntries.Status == ProcessLogStatus.StartingFailed);
                     break;
                 case FilterType.LoginFailed:
                     filteredItems = unfilteredItems.Where(processLogEntries => processLogEntries.Status == ProcessLogStatus.LoginFailed);
@@ -31,10 +31,10 @@ namespace SnmpEnabler.Controls.Helpers
                     break;
 
                 case FilterType.ConfiguringFailed:
-                    filteredItems = unfilteredItems.Where(processLogEntries => processLogEntries.Status == ProcessLogStatus.SnmpConfigFailed);
+                    filteredItems = unfilteredItems.Where(processLogEntries => processLogEntries.Status == ProcessLogStatus.ConfiguringFailed);
                     break;
                 case FilterType.StarttingFailed:
-                    filteredItems = unfilteredItems.Where(processLogEntries => processLogEntries.Status == ProcessLogStatus.SnmpStartFailed);
+                    filteredItems = unfilteredItems.Where(processLogEntries => processLogEntries.Status == ProcessLogStatus.StartingFailed);
                     break;
                 default:
                     filteredItems = unfilteredItems.Select(processLogEntries => processLogEntries);

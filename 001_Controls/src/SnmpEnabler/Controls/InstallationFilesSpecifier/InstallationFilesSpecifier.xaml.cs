@@ -197,7 +197,7 @@ namespace SnmpEnabler.Controls.InstallationFilesSpecifier
             var allWindowsVerions = Enum.GetValues(typeof (WindowsVersion));
             foreach (WindowsVersion version in allWindowsVerions)
             {
-                if (version != WindowsVersion.Unknown && WindowsHaveFreeSP(version))
+                if (version != WindowsVersion.Undefined && WindowsHaveFreeSP(version))
                 {
                     return true;
                 }

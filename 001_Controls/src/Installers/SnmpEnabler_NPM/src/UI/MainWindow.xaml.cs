@@ -17,6 +17,7 @@ using SnmpEnabler.Controls;
 using SnmpEnablerEngine;
 using System.Runtime.InteropServices;
 using SnmpEnabler.Controls.EditableListBox;
+using SnmpEnabler.Helpers;
 using System.Windows.Navigation;
 
 namespace SnmpEnabler
@@ -351,10 +352,12 @@ namespace SnmpEnabler
 
         private void LaunchConfigDlgOnStartUp()
         {
+            Dispatcher.BeginInvoke(new Action(LaunchConfigDlgOnStartUpSync));
         }
 
         private void LaunchConfigDlgOnStartUpSync()
         {
+            tcTabs.SelectedItem = tiSettings;
         }
 
         private void miAbout_Click(object sender, RoutedEventArgs e)
@@ -765,7 +768,7 @@ namespace SnmpEnabler
             {
                 IPInput = ipInput,
                 IsIpFromFile = isFilePath,
-                ExecutorType = Settings.UsePsExec ? CommandExecutorType.PSExec : CommandExecutorType.WMI,
+                ExecutorType = Settings.UsePsExec ? CommandExecutorType.PSE : CommandExecutorType.WMI,
                 SNMPConfigurationSettings = snmpConfigurationSettings,
                 Domain = domain,
                 Login = login,
@@ -793,14 +796,14 @@ namespace SnmpEnabler
 
         private void UpdateUILog(ResultsFilter logControl, ProcessLogEntry entry)
         {
-            if (entry.Status != ProcessLogStatus.InProgress)
+            if (entry.Status != ProcessLogStatus.None)
             {
                 logControl.Add(entry);
             }
 
             UpdateLog(entry);
 
-            if (entry.Status == ProcessLogStatus.Finished)
+            if (entry.Status == ProcessLogStatus.ProcessFinished)
             {
                 _isProcessRunning = false;
                 _processStarted = false;

@@ -1,0 +1,5 @@
+[Components]
+netoc=on
+
+[NetOptionalComponents]
+SNMP=1
