@@ -43,24 +43,16 @@ namespace SnmpEnabler.Tests
             Assert.Empty(IPParser.GetIPs("*.*.*.1", false));
         }
 
-        [Fact]
-        public void GetIPs_ShortIPv6DashRangeFillsLastWord()
+        [Theory]
+        [InlineData("fe80::1-1a", 26, "fe80::1", "fe80::1a")] // a short IPv6 dash range fills its last word
+        [InlineData("192.168.1.77/26", 64, "192.168.1.64", "192.168.1.127")] // a CIDR prefix that is not a multiple of 8
+        public void GetIPs_RangeBounds(string input, int count, string first, string last)
         {
-            string[] ips = IPParser.GetIPs("fe80::1-1a", false);
+            string[] ips = IPParser.GetIPs(input, false);
 
-            Assert.Equal(26, ips.Length);
-            Assert.Equal("fe80::1", ips.First());
-            Assert.Equal("fe80::1a", ips.Last());
-        }
-
-        [Fact]
-        public void GetIPs_CidrPrefixNotMultipleOfEight()
-        {
-            string[] ips = IPParser.GetIPs("192.168.1.77/26", false);
-
-            Assert.Equal(64, ips.Length);
-            Assert.Equal("192.168.1.64", ips.First());
-            Assert.Equal("192.168.1.127", ips.Last());
+            Assert.Equal(count, ips.Length);
+            Assert.Equal(first, ips.First());
+            Assert.Equal(last, ips.Last());
         }
     }
 
