@@ -244,8 +244,8 @@ namespace SnmpEnablerEngine
         }
         if (string.IsNullOrEmpty(csdValue) || string.IsNullOrEmpty(productNameValue) || (lines == null || lines.Length <= 0))
         {
-          GetOSAlternate(di, settings.ExecutorPath, settings.ExecutorType, out productNameValue,
-                         out csdValue);
+          GetOSAlternate(di, settings.ExecutorPath, settings.ExecutorType, ref productNameValue,
+                         ref csdValue);
         }
 
         var os = GetOS(productNameValue, lines);
@@ -371,10 +371,8 @@ namespace SnmpEnablerEngine
       }
       return WindowsVersion.Undefined;
     }
-    private static void GetOSAlternate(DeviceInformation di, string psExecPath, CommandExecutorType commandExecutorTypeout, out string productNameValue, out string csdValue)
+    private static void GetOSAlternate(DeviceInformation di, string psExecPath, CommandExecutorType commandExecutorTypeout, ref string productNameValue, ref string csdValue)
     {
-      productNameValue = null;
-      csdValue = null;
       if (commandExecutorTypeout == CommandExecutorType.WMI)
       {
         ConnectionOptions co = new ConnectionOptions();

@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
+using System.Net;
 using SnmpEnablerEngine;
+using ValteMex.Common.Net;
 using Xunit;
 
 namespace SnmpEnabler.Tests
@@ -46,6 +48,8 @@ namespace SnmpEnabler.Tests
         [Theory]
         [InlineData("fe80::1-1a", 26, "fe80::1", "fe80::1a")] // a short IPv6 dash range fills its last word
         [InlineData("192.168.1.77/26", 64, "192.168.1.64", "192.168.1.127")] // a CIDR prefix that is not a multiple of 8
+        [InlineData("10.0.0.1*", 110, "10.0.0.10", "10.0.0.109")] // a digit and a star take the suffixes 00 to 09 too
+        [InlineData("fe80:0:0:?", 16, "fe80::", "fe80:0:0:f::")] // an IPv6 wildcard of fewer words ends in zero words
         public void GetIPs_RangeBounds(string input, int count, string first, string last)
         {
             string[] ips = IPParser.GetIPs(input, false);
@@ -53,6 +57,14 @@ namespace SnmpEnabler.Tests
             Assert.Equal(count, ips.Length);
             Assert.Equal(first, ips.First());
             Assert.Equal(last, ips.Last());
+        }
+
+        [Fact]
+        public void IPAddressRange_CountsAnIPv6RangeAcrossTheLow64Bits()
+        {
+            var range = new IPAddressRange(IPAddress.Parse("fe80::ffff:ffff:ffff:fffe"), IPAddress.Parse("fe80:0:0:1::1"), false);
+
+            Assert.Equal(4m, range.Count);
         }
     }
 

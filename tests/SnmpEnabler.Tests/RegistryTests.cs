@@ -172,4 +172,44 @@ namespace SnmpEnabler.Tests
             public void TerminateRemoteProcess(out bool succeeded) { throw new NotSupportedException(); }
         }
     }
+
+    /// <summary>
+    /// Runs against the local machine's registry under HKLM\Software\Microsoft\Windows NT\CurrentVersion
+    /// </summary>
+    [Collection("Registry")]
+    public class OperatingSystemRegistryTests : IDisposable
+    {
+        private const string WindowsNTKey = @"Software\Microsoft\Windows NT";
+        private const string VersionKey = WindowsNTKey + @"\CurrentVersion";
+
+        private readonly bool _createdWindowsNTKey = Registry.LocalMachine.OpenSubKey(WindowsNTKey) == null;
+
+        public void Dispose()
+        {
+            if (_createdWindowsNTKey)
+            {
+                foreach (string key in new[] { VersionKey + @"\", VersionKey, WindowsNTKey })
+                {
+                    Registry.LocalMachine.DeleteSubKeyTree(key, false);
+                }
+            }
+        }
+
+        [Fact]
+        public void IdentifyOS_WithoutProdspecIni_KeepsTheRegistryValuesForPsExec()
+        {
+            Assert.True(_createdWindowsNTKey, "HKLM\\" + WindowsNTKey + " is this machine's own");
+            using (RegistryKey version = Registry.LocalMachine.CreateSubKey(VersionKey))
+            {
+                version.SetValue("ProductName", "Microsoft Windows XP Professional");
+                version.SetValue("CSDVersion", "Service Pack 3");
+            }
+
+            var os = InstallationPathOSData.IdentifyOS(new DeviceInformation { Device = "localhost" },
+                new SnmpEnablerEngine.Settings { ExecutorType = CommandExecutorType.PSE });
+
+            Assert.Equal(WindowsVersion.WinXPProf, os.OsVersion);
+            Assert.Equal(WindowsServicePackVersion.SP3, os.OSPack);
+        }
+    }
 }

@@ -38,8 +38,12 @@ namespace RemoteCommandExec
             if (returnValue == 0)
             {
                 DateTime deadline = DateTime.UtcNow.AddMilliseconds(_timeout);
-                while (IsProcessRunning(processId) && DateTime.UtcNow < deadline)
+                while (IsProcessRunning(processId))
                 {
+                    if (DateTime.UtcNow >= deadline)
+                    {
+                        throw new TimeoutException(string.Format("\"{0} {1}\" did not finish on {2} within {3} ms", command, arguments, _deviceInformation.Device, _timeout));
+                    }
                     Thread.Sleep(POLL_INTERVAL);
                 }
             }

@@ -639,6 +639,7 @@ namespace SnmpEnablerEngine
                             }
                             catch (Exception ex)
                             {
+                                _fimItems.Remove(rhd);
                                 InstallationFailed(rhd, ex);
                             }                        
                         }

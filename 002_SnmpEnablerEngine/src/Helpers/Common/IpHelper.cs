@@ -712,7 +712,11 @@ namespace ValteMex.Common.Net
             for (int i = 0; i < 8; i++)
             {
                 words[i] = new List<string>();
-                if ((false != octets[i].Contains("*")) || (false != octets[i].Contains("?")))
+                if (i >= octets.Length)
+                {
+                    words[i].Add("0000"); // a pattern of fewer words ends in zero words
+                }
+                else if ((false != octets[i].Contains("*")) || (false != octets[i].Contains("?")))
                 {
                     words[i] = Parsev6Word(octets[i]);
                 }
@@ -999,7 +1003,10 @@ namespace ValteMex.Common.Net
                                 //pre + *x & * + * & post
                                 CreateByteSeries(parseMe.Substring(0, 1), parseMe.Substring(2), 0, 9, result);
                             else
+                            {
                                 CreateByteSeries(parseMe.Substring(0, 1), "", 0, 99, result);
+                                CreateByteSeries(parseMe.Substring(0, 1) + "0", "", 0, 9, result); // the suffixes 00 to 09
+                            }
                             break;
 
                         case 2:

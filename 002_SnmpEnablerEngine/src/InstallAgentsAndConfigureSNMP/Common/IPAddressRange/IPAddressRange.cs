@@ -152,9 +152,9 @@ namespace ValteMex.Common.Net
                         if (toHigh < fromHigh)
                             return 0;
                         else if (toLow > fromLow)
-                            _count = (toLow - fromLow) + (toHigh - fromHigh) + 1;
+                            _count = (toLow - fromLow) + (toHigh - fromHigh) * 18446744073709551616m + 1;
                         else
-                            _count = (toLow - fromLow) + (fromHigh - toHigh) + 1;
+                            _count = (toHigh - fromHigh) * 18446744073709551616m - (fromLow - toLow) + 1;
                     }
                 }
                 return _count;

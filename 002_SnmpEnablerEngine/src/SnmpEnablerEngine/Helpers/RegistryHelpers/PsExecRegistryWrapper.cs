@@ -252,7 +252,7 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
             var parts = FilterResults(value, key).Trim().Split('\t');
             if (parts.Length == 1)
             {
-                parts = parts[0].Trim().Split(new[] { " " }, StringSplitOptions.RemoveEmptyEntries);
+                parts = parts[0].Trim().Split(new[] { " " }, 3, StringSplitOptions.RemoveEmptyEntries);
                 ConvertNumericValue(parts, 1);
                 return parts[2];
             }
@@ -278,7 +278,7 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
             var parts = value.Split('\t');
             if (parts.Length == 1)
             {
-                parts = value.Split(new[] { " " }, StringSplitOptions.RemoveEmptyEntries);
+                parts = value.Split(new[] { " " }, 3, StringSplitOptions.RemoveEmptyEntries);
             }
             return parts;
         }
