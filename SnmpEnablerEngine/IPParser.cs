@@ -31,18 +31,18 @@ namespace SnmpEnablerEngine
             List<System.Net.IPAddress> ips, 
             List<IPAddressRange> ranges)
         {
-            List<string> ips1 = new List<string>();
+            List<string> result = new List<string>();
 
             if (hosts != null)
             {
-                ips1.AddRange(hosts);
+                result.AddRange(hosts);
             }
 
             if (ips != null)
             {
                 foreach (IPAddress ip in ips)
                 {
-                    ips1.Add(ip.ToString());
+                    result.Add(ip.ToString());
                 }
             }
 
@@ -52,12 +52,12 @@ namespace SnmpEnablerEngine
                 {
                     foreach (object ip in ipr)
                     {
-                        ips1.Add(ip.ToString());
+                        result.Add(ip.ToString());
                     }
                 }
             }
 
-            return ips1.Distinct().ToArray();
+            return result.Distinct().ToArray();
         }
 
         public static string[] GetIPs(string ipInput, bool isFile)

@@ -371,9 +371,9 @@ namespace SnmpEnablerEngine
       }
       return WindowsVersion.Undefined;
     }
-    private static void GetOSAlternate(DeviceInformation di, string psExecPath, CommandExecutorType commandExecutorTypeout, ref string productNameValue, ref string csdValue)
+    private static void GetOSAlternate(DeviceInformation di, string psExecPath, CommandExecutorType commandExecutorType, ref string productNameValue, ref string csdValue)
     {
-      if (commandExecutorTypeout == CommandExecutorType.WMI)
+      if (commandExecutorType == CommandExecutorType.WMI)
       {
         ConnectionOptions co = new ConnectionOptions();
         co.Impersonation = System.Management.ImpersonationLevel.Impersonate;

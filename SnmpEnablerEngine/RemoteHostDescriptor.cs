@@ -63,7 +63,7 @@ namespace SnmpEnablerEngine
     /// <summary>
     /// This flag indicates if remote registry service needs to be stopped after enabling/disabling of the SNMP Service
     /// </summary>
-    public bool StoptRemoteRegistry { get; set; }
+    public bool StopRemoteRegistry { get; set; }
 
 
   }

@@ -124,16 +124,16 @@ namespace SnmpEnablerEngine
             StartService();
         }
 
-        public void EnableSNMPService(out bool markedForDelition, Settings settings)
+        public void EnableSNMPService(out bool markedForDeletion, Settings settings)
         {
-            markedForDelition = false;
+            markedForDeletion = false;
            
             IPAddress ipAddress = IPParser.GetIpAddressFromHost(Host);
             bool local = IPParser.IsLocalIpAddress(Host);
             int snmpStartAttribute = -1;
             int snmpDeleteFlagAttribute = -1;
             // WMI Call
-            if (ipAddress != null && ipAddress.AddressFamily == AddressFamily.InterNetworkV6 || local == true)
+            if (ipAddress != null && ipAddress.AddressFamily == AddressFamily.InterNetworkV6 || local)
             {
                 var registry = new RegistryHelper(settings.Login, settings.Password, settings.Domain, Host, settings);
                 try
@@ -170,7 +170,7 @@ namespace SnmpEnablerEngine
                     out
                         outputData);
             }
-            markedForDelition = snmpDeleteFlagAttribute == 1;
+            markedForDeletion = snmpDeleteFlagAttribute == 1;
         }
 
         public static bool EnsureRemoteRegistryAvailability(string host, int startTimeout)

@@ -16,7 +16,7 @@ namespace SnmpEnablerEngine
 {
     public class ServiceInstaller
     {        
-        string _isnstallShare;
+        string _installShare;
         ICommandExecutor _exec;
 
         //local
@@ -96,9 +96,9 @@ namespace SnmpEnablerEngine
         public ICommandExecutor InstallServiceFeature(bool serviceOnly)
         {
             Dictionary<string, string> remoteRegistryConfiguration;
-            string isnstallShare;
+            string installShare;
             
-            return InstallServiceFeature(serviceOnly, out isnstallShare, out remoteRegistryConfiguration);            
+            return InstallServiceFeature(serviceOnly, out installShare, out remoteRegistryConfiguration);            
         }
 
         public ICommandExecutor InstallServiceFeature(bool serviceOnly, out string installShare, out Dictionary<string, string> remoteRegistryConfiguration)
@@ -112,7 +112,7 @@ namespace SnmpEnablerEngine
                 }
                                
                 remoteRegistryConfiguration = this._originalRegistryValues;
-                installShare = this._isnstallShare;
+                installShare = this._installShare;
 
                 int exitCode = int.MinValue;
                 exitCode = this.RunInstallation(serviceOnly);
@@ -308,7 +308,7 @@ namespace SnmpEnablerEngine
 
         private void UpdateRegistryRemote(bool configure)
         {
-            this._isnstallShare = configure ? this.GetCorrectShare() : null;
+            this._installShare = configure ? this.GetCorrectShare() : null;
            
             try
             {
@@ -330,7 +330,7 @@ namespace SnmpEnablerEngine
                                 if (configure)
                                 {
                                     this._originalRegistryValues.Add("SourcePath", Convert.ToString(keyValue, CultureInfo.InvariantCulture));
-                                    setupKey.SetValue("SourcePath", this._isnstallShare, RegistryValueKind.String);
+                                    setupKey.SetValue("SourcePath", this._installShare, RegistryValueKind.String);
                                 }
                                 else
                                 {
@@ -346,7 +346,7 @@ namespace SnmpEnablerEngine
                                 if (configure)
                                 {
                                     this._originalRegistryValues.Add("ServicePackSourcePath", Convert.ToString(keyValue, CultureInfo.InvariantCulture));
-                                    setupKey.SetValue("ServicePackSourcePath", this._isnstallShare, RegistryValueKind.String);
+                                    setupKey.SetValue("ServicePackSourcePath", this._installShare, RegistryValueKind.String);
                                 }
                                 else
                                 {
@@ -368,9 +368,9 @@ namespace SnmpEnablerEngine
                             {
                                 if(configure)
                                 {
-                                    string installShare = this._isnstallShare.EndsWith(@"\") ? "i386" : @"\i386";
+                                    string installShare = this._installShare.EndsWith(@"\") ? "i386" : @"\i386";
                                     this._originalRegistryValues.Add("SourcePath" + "_i386", Convert.ToString(keyValue, CultureInfo.InvariantCulture));
-                                    subKey.SetValue("SourcePath", this._isnstallShare + installShare, RegistryValueKind.String);
+                                    subKey.SetValue("SourcePath", this._installShare + installShare, RegistryValueKind.String);
                                 }
                                 else
                                 {
@@ -392,7 +392,7 @@ namespace SnmpEnablerEngine
 
         private void UpdateRegistryIPv6(bool configure)
         {
-            this._isnstallShare = configure ? this.GetCorrectShare() : null;
+            this._installShare = configure ? this.GetCorrectShare() : null;
             
             try
             {
@@ -412,7 +412,7 @@ namespace SnmpEnablerEngine
                     if (configure)
                     {
                         this._originalRegistryValues.Add("SourcePath", Convert.ToString(keyValue, CultureInfo.InvariantCulture));
-                        registryHelper.SetValue(RegistryHive.LocalMachine, keyPath, "SourcePath", this._isnstallShare, RegistryValueKind.String);
+                        registryHelper.SetValue(RegistryHive.LocalMachine, keyPath, "SourcePath", this._installShare, RegistryValueKind.String);
                     }
                     else
                     {
@@ -429,7 +429,7 @@ namespace SnmpEnablerEngine
                     {
                         this._originalRegistryValues.Add("ServicePackSourcePath", Convert.ToString(keyValue, CultureInfo.InvariantCulture));
                         registryHelper.SetValue(RegistryHive.LocalMachine, keyPath,
-                            "ServicePackSourcePath", this._isnstallShare, RegistryValueKind.String);
+                            "ServicePackSourcePath", this._installShare, RegistryValueKind.String);
                     }
                     else
                     {
@@ -450,10 +450,10 @@ namespace SnmpEnablerEngine
                 {
                     if (configure)
                     {
-                        string installShare = this._isnstallShare.EndsWith(@"\") ? "i386" : @"\i386";
+                        string installShare = this._installShare.EndsWith(@"\") ? "i386" : @"\i386";
                         this._originalRegistryValues.Add("SourcePath" + "_i386", Convert.ToString(keyValue, CultureInfo.InvariantCulture));
                         registryHelper.SetValue(RegistryHive.LocalMachine, keyPath,
-                            "SourcePath", this._isnstallShare + installShare, RegistryValueKind.String);
+                            "SourcePath", this._installShare + installShare, RegistryValueKind.String);
                     }
                     else
                     {

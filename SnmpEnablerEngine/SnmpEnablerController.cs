@@ -298,7 +298,7 @@ namespace SnmpEnablerEngine
                 {
                     if (!IPParser.IsLocalIpAddress(descriptor.Address))
                     {
-                        descriptor.StoptRemoteRegistry = RemoteServiceController.EnsureRemoteRegistryAvailability(di.Device, settings.ServiceStartTimeout);
+                        descriptor.StopRemoteRegistry = RemoteServiceController.EnsureRemoteRegistryAvailability(di.Device, settings.ServiceStartTimeout);
                     }
                     StartAndConfigureService(settings, di);
 
@@ -690,13 +690,13 @@ namespace SnmpEnablerEngine
                 }
             } while (!_processFinished);
                         
-            FinishinstallationCorrectly();
+            FinishInstallationCorrectly();
 
             ProcessLogHelper.ProcessCallback(new ProcessLogEntry(ProcessLogStatus.ProcessFinished, "SNMP enabling process finished", 
                 null, System.Diagnostics.TraceLevel.Info));
         }
 
-        private void FinishinstallationCorrectly()
+        private void FinishInstallationCorrectly()
         {
             Settings st = null;
             lock (_syncObject)
@@ -747,7 +747,7 @@ namespace SnmpEnablerEngine
                 {
                     if (!IPParser.IsLocalIpAddress(item.Address))
                     {
-                        RevertRemoteRegistryService(item.StoptRemoteRegistry, item.Address, st.RemoteProcessTimeout);
+                        RevertRemoteRegistryService(item.StopRemoteRegistry, item.Address, st.RemoteProcessTimeout);
                     }
                 }
             }
@@ -771,11 +771,11 @@ namespace SnmpEnablerEngine
                 di.Device,
                 settings.ServiceStartTimeout, cmdExec);
 
-            bool needsRestart;
+            bool markedForDeletion;
 
-            sc.EnableSNMPService(out needsRestart, _settings);
+            sc.EnableSNMPService(out markedForDeletion, _settings);
 
-            if (needsRestart) //service was plugged out and stops to reenable
+            if (markedForDeletion) //service was plugged out and stops to reenable
             {
                 UpdateProgress(new ProcessLogEntry(di.Device, ProcessLogStatus.Failed, "SNMP service was marked for deletion", null,
                         System.Diagnostics.TraceLevel.Warning));

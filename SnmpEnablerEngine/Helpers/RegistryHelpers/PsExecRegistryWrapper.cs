@@ -338,10 +338,10 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
             return hive;
         }
 
-        private string ParseRegistryValueType(RegistryValueKind RootKey)
+        private string ParseRegistryValueType(RegistryValueKind valueKind)
         {
             var type = "REG_SZ";
-            switch (RootKey)
+            switch (valueKind)
             {
                 case RegistryValueKind.DWord:
                     type = "REG_DWORD";

@@ -114,7 +114,7 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
         {
             try
             {
-                return _remoteRegistry.GetValue(this.ConvertRegistryHive(RootKey), key, valueName, this.ConverRegistryValueKind(ValueType));
+                return _remoteRegistry.GetValue(this.ConvertRegistryHive(RootKey), key, valueName, this.ConvertRegistryValueKind(ValueType));
             }
             catch (Exception ex)
             {
@@ -126,7 +126,7 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
         {
             try
             {
-                _remoteRegistry.SetValue(this.ConvertRegistryHive(RootKey), key, valueName, value, this.ConverRegistryValueKind(ValueType));
+                _remoteRegistry.SetValue(this.ConvertRegistryHive(RootKey), key, valueName, value, this.ConvertRegistryValueKind(ValueType));
             }
             catch (Exception ex)
             {
@@ -138,7 +138,7 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
         {
             try
             {
-                _remoteRegistry.CreateValue(this.ConvertRegistryHive(RootKey), key, valueName, value, this.ConverRegistryValueKind(ValueType));
+                _remoteRegistry.CreateValue(this.ConvertRegistryHive(RootKey), key, valueName, value, this.ConvertRegistryValueKind(ValueType));
             }
             catch (Exception ex)
             {
@@ -186,7 +186,7 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
             return result;
         }
 
-        private ValueType ConverRegistryValueKind(RegistryValueKind registryValueKind)
+        private ValueType ConvertRegistryValueKind(RegistryValueKind registryValueKind)
         {
             ValueType result = ValueType.String;
             switch (registryValueKind)
