@@ -281,7 +281,7 @@ namespace SnmpEnablerEngine
       var os = version;
       if (lines != null && lines.Length > 0)
       {
-        os += lines.AsEnumerable().First(st => st.ToUpperInvariant().Contains("PRODUCT="));
+        os += lines.First(st => st.ToUpperInvariant().Contains("PRODUCT="));
       }
       if (!string.IsNullOrEmpty(os))
       {
@@ -388,7 +388,7 @@ namespace SnmpEnablerEngine
         }
         else
         {
-          ms = new ManagementScope(string.Format(@"\\.\ROOT\CIMV2"), co);
+          ms = new ManagementScope(@"\\.\ROOT\CIMV2", co);
         }
 
         ms.Connect();

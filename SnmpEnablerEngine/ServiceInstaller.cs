@@ -114,8 +114,7 @@ namespace SnmpEnablerEngine
                 remoteRegistryConfiguration = this._originalRegistryValues;
                 installShare = this._installShare;
 
-                int exitCode = int.MinValue;
-                exitCode = this.RunInstallation(serviceOnly);
+                int exitCode = this.RunInstallation(serviceOnly);
 
                 if (exitCode != 0)
                 {
@@ -166,8 +165,7 @@ namespace SnmpEnablerEngine
                 string resultMessage;
                 if (!_exec.IsProcessRunning("sc"))
                 {
-                    int exitCode = int.MinValue;
-                    exitCode = _exec.Run("sc", "delete SNMP", out resultMessage);
+                    int exitCode = _exec.Run("sc", "delete SNMP", out resultMessage);
 
                     if (exitCode != 0)
                     {
@@ -209,9 +207,9 @@ namespace SnmpEnablerEngine
                 string operatingSystemKey = @"Software\Microsoft\Windows NT\CurrentVersion\";
                 if (address != null && address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 || isLocalAddress)
                 {
-                    SnmpEnablerEngine.Helpers.RegistryHelper registryHelper = new SnmpEnablerEngine.Helpers.RegistryHelper(this.DeviceInfo.Login, this.DeviceInfo.Password, this.DeviceInfo.Domain, ip, this.Settings);
+                    RegistryHelper registryHelper = new RegistryHelper(this.DeviceInfo.Login, this.DeviceInfo.Password, this.DeviceInfo.Domain, ip, this.Settings);
                     string operatingSystemVersion = registryHelper.GetValue(RegistryHive.LocalMachine, operatingSystemKey, "CurrentVersion", RegistryValueKind.String);
-                    double.TryParse(operatingSystemVersion, NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out version);
+                    double.TryParse(operatingSystemVersion, NumberStyles.Float, CultureInfo.InvariantCulture, out version);
                 }
                 else
                 {
@@ -219,7 +217,7 @@ namespace SnmpEnablerEngine
                     {
                         using (RegistryKey regKey = regArch.OpenSubKey(operatingSystemKey))
                         {
-                            double.TryParse((string)regKey.GetValue("CurrentVersion"), NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out version);
+                            double.TryParse((string)regKey.GetValue("CurrentVersion"), NumberStyles.Float, CultureInfo.InvariantCulture, out version);
                         }
                     }
                 }
@@ -396,7 +394,7 @@ namespace SnmpEnablerEngine
             
             try
             {
-                SnmpEnablerEngine.Helpers.RegistryHelper registryHelper = new SnmpEnablerEngine.Helpers.RegistryHelper(this.DeviceInfo.Login, this.DeviceInfo.Password, this.DeviceInfo.Domain,
+                RegistryHelper registryHelper = new RegistryHelper(this.DeviceInfo.Login, this.DeviceInfo.Password, this.DeviceInfo.Domain,
             this.DeviceInfo.Device, this.Settings);
 
                 if (configure)
@@ -473,7 +471,7 @@ namespace SnmpEnablerEngine
 
         private string GetCorrectShare()
         {
-            //find share which fits detected võperating system
+            //find share which fits detected operating system
             if (this.InstallSharePaths != null && this.InstallSharePaths.Count > 0)
             {
                 InstallationPathOSData identifiedOS = null;

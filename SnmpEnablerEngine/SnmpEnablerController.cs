@@ -53,15 +53,15 @@ namespace SnmpEnablerEngine
         private object _syncObject = new object();
 
         //lock access
-        private readonly List<RemoteHostDescriptor> _allItems = new System.Collections.Generic.List<RemoteHostDescriptor>();
+        private readonly List<RemoteHostDescriptor> _allItems = new List<RemoteHostDescriptor>();
         private readonly Object _allItemsLock = new Object();
         private readonly Object _allItemsSyncObj = new Object();
 
-        private readonly System.Collections.Generic.Queue<RemoteHostDescriptor> _configQueue = new System.Collections.Generic.Queue<RemoteHostDescriptor>();
+        private readonly Queue<RemoteHostDescriptor> _configQueue = new Queue<RemoteHostDescriptor>();
         private readonly Object _configQueueLock = new Object();
         private readonly Object _configQueueSyncObj = new Object();
 
-        private readonly Queue<RemoteHostDescriptor> _featureInstallationQueue = new System.Collections.Generic.Queue<RemoteHostDescriptor>();
+        private readonly Queue<RemoteHostDescriptor> _featureInstallationQueue = new Queue<RemoteHostDescriptor>();
         private readonly Object _featureInstallationQueueLock = new Object();
         private readonly Object _featureInstallationSyncObj = new Object();
         private readonly List<RemoteHostDescriptor> _fimItems = new List<RemoteHostDescriptor>();
@@ -374,7 +374,7 @@ namespace SnmpEnablerEngine
                 }
                 else if (inner != null && inner.NativeErrorCode == 1722)
                 {
-                    descriptor.FailureInfo = String.Format("Host is not responding or RPC is unavailable");
+                    descriptor.FailureInfo = "Host is not responding or RPC is unavailable";
                     UpdateProgress(new ProcessLogEntry(descriptor.Address, ProcessLogStatus.NotResponding, descriptor.FailureInfo, iex.Message,
                         System.Diagnostics.TraceLevel.Error));
                 }

@@ -72,7 +72,6 @@ namespace ValteMex.Common.Net
                 throw new ArgumentException("mask is invalid");
             }
             Byte[] mask = IPHelper.GetMaskBytes(cidrMask, addr.AddressFamily);
-            IPAddress subnetMaskAddress = new IPAddress(mask);
             _from = IPHelper.GetSubnetAddress(addr.GetAddressBytes(), mask);
             _to = IPHelper.GetBroadcastAddress(addr.GetAddressBytes(), mask);
         }

@@ -612,7 +612,7 @@ namespace ValteMex.Common.Net
             {
                 if (from[i] != to[i])
                 {
-                    return (from[i] < to[i]) ? true : false;
+                    return from[i] < to[i];
                 }
             }
             return true;
@@ -634,10 +634,9 @@ namespace ValteMex.Common.Net
                 throw new ArgumentNullException("array");
 
             bool keepOn = true;
-            for (int i = (array.Length -1); ((i > -1) && (keepOn != false)); i--)
+            for (int i = (array.Length -1); ((i > -1) && keepOn); i--)
             {
-                ref byte octet = ref array[i];
-                keepOn = (++octet == 0);
+                keepOn = (++array[i] == 0);
             }
         }
 
@@ -716,7 +715,7 @@ namespace ValteMex.Common.Net
                 {
                     words[i].Add("0000"); // a pattern of fewer words ends in zero words
                 }
-                else if ((false != octets[i].Contains("*")) || (false != octets[i].Contains("?")))
+                else if (octets[i].Contains("*") || octets[i].Contains("?"))
                 {
                     words[i] = Parsev6Word(octets[i]);
                 }
@@ -909,7 +908,7 @@ namespace ValteMex.Common.Net
             for (int i = 0; i < 4; i++)
             {
                 octets[i] = new List<string>();
-                if ((false != buildUpIP[i].Contains("*")) || (false != buildUpIP[i].Contains("?")))
+                if (buildUpIP[i].Contains("*") || buildUpIP[i].Contains("?"))
                 {
                     octets[i] = Parsev4Octet(buildUpIP[i]);
                 }

@@ -117,8 +117,7 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
             {
                 string output;
                 _psExecCommandExecutor.RunBat("REG", string.Format(@"QUERY {0}\{1} /v {2}", "\"" + ParseRegistryHive(RootKey), SanitizeArgument(key) + "\"", QuoteArgument(valueName)), out output);
-                output = GetValue(output, key);
-                return output;
+                return GetValue(output, key);
             }
             catch (Exception ex)
             {
