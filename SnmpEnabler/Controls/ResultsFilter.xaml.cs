@@ -14,7 +14,7 @@ namespace SnmpEnabler.Controls
 	{
 		private static readonly string _logContext = "InstallationFilesSpecifier";
 
-		private Window _parrentWindow;
+		private Window _parentWindow;
 
 		#region ItemSelected Event
 
@@ -103,7 +103,7 @@ namespace SnmpEnabler.Controls
 
         void ResultsFilter_Loaded(object sender, RoutedEventArgs e)
         {
-            GetParrenWindow();
+            GetParentWindow();
         }
 
 		#endregion
@@ -350,16 +350,16 @@ namespace SnmpEnabler.Controls
 		{
 			ResultsFilterExportDialog resultsFilterExportDialog = new ResultsFilterExportDialog(allItems);
 
-			resultsFilterExportDialog.Owner = this._parrentWindow;
+			resultsFilterExportDialog.Owner = this._parentWindow;
 
 			resultsFilterExportDialog.ShowDialog();
 		}
 
-        private void GetParrenWindow()
+        private void GetParentWindow()
         {
-            if (this._parrentWindow == null)
+            if (this._parentWindow == null)
             {
-                this._parrentWindow = (from x in App.Current.Windows.Cast<Window>()
+                this._parentWindow = (from x in App.Current.Windows.Cast<Window>()
                                        where x.IsActive
                                        select x).SingleOrDefault<Window>();
             }

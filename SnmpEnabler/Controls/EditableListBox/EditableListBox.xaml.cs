@@ -87,16 +87,16 @@ namespace SnmpEnabler.Controls.EditableListBox
         #endregion
 
         #region EventHandlers
-        private Window _parrentWindow;
+        private Window _parentWindow;
         private void EditableListBox_Loaded(object sender, RoutedEventArgs e)
         {
-            GetParrenWindow();
+            GetParentWindow();
         }
 
         private void btnAdd_Click(object sender, RoutedEventArgs e)
         {
             EditableListBoxPopUp popup = new EditableListBoxPopUp(_popUpCaption, _parameterLabelText, "Add");
-            popup.Owner = _parrentWindow;
+            popup.Owner = _parentWindow;
             bool? result = popup.ShowDialog();
 
             if (result == true && !string.IsNullOrEmpty(popup.Value) && !_items.Contains(popup.Value))
@@ -110,7 +110,7 @@ namespace SnmpEnabler.Controls.EditableListBox
             if (_listBox.SelectedIndex > -1)
             {
                 EditableListBoxPopUp popup = new EditableListBoxPopUp(_popUpCaption, _parameterLabelText, "OK");
-                popup.Owner = _parrentWindow;
+                popup.Owner = _parentWindow;
                 popup.Value = _listBox.SelectedValue.ToString();
                 bool? result = popup.ShowDialog();
                 int index;
@@ -131,11 +131,11 @@ namespace SnmpEnabler.Controls.EditableListBox
             }
         }
 
-        private void GetParrenWindow()
+        private void GetParentWindow()
         {
-            if (_parrentWindow == null)
+            if (_parentWindow == null)
             {
-                _parrentWindow = (from x in Application.Current.Windows.Cast<Window>()
+                _parentWindow = (from x in Application.Current.Windows.Cast<Window>()
                                   where x.IsActive == true
                                   select x).SingleOrDefault();
             }

@@ -17,7 +17,7 @@ namespace SnmpEnabler.Controls.InstallationFilesSpecifier
     {
         #region Private members
 
-        private Window            _parrentWindow;
+        private Window            _parentWindow;
         private bool              _wasLoaded;
 
         // ReSharper disable once InconsistentNaming
@@ -87,14 +87,14 @@ namespace SnmpEnabler.Controls.InstallationFilesSpecifier
         {
             btnAdd.IsEnabled = CanAddItem();
             CreateDynamicGridView();
-            GetParrenWindow();
+            GetParentWindow();
         }
 
-        private void GetParrenWindow()
+        private void GetParentWindow()
         {
-            if (_parrentWindow == null)
+            if (_parentWindow == null)
             {
-                _parrentWindow = Application.Current.Windows.Cast<Window>().SingleOrDefault(x => x.IsActive);
+                _parentWindow = Application.Current.Windows.Cast<Window>().SingleOrDefault(x => x.IsActive);
             }
         }
 
@@ -103,7 +103,7 @@ namespace SnmpEnabler.Controls.InstallationFilesSpecifier
         {
             InstallationFilesSpecifierPopUp popUp = new InstallationFilesSpecifierPopUp(_items);
             InstallationPathOSData newOSData = null;
-            popUp.Owner = _parrentWindow;
+            popUp.Owner = _parentWindow;
             var dialogResult = popUp.ShowDialog();
             if (dialogResult != null && (dialogResult.Value && dialogResult.HasValue))
             {
@@ -116,7 +116,7 @@ namespace SnmpEnabler.Controls.InstallationFilesSpecifier
         private void btnEdit_Click(object sender, RoutedEventArgs e)
         {
             InstallationFilesSpecifierPopUp popUp = new InstallationFilesSpecifierPopUp(_items, true);
-            popUp.Owner = _parrentWindow;
+            popUp.Owner = _parentWindow;
 
             if (listView.Items.Count > 0 && listView.SelectedIndex != -1)
             {
