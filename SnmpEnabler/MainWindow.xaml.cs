@@ -526,8 +526,8 @@ namespace SnmpEnabler
         {
 
             var hwnd = new WindowInteropHelper(this).Handle;
-            IntPtr windowStyle = (System.IntPtr)GetWindowLongPtr(hwnd, GWL_STYLE);
-            SetWindowLongPtr(hwnd, GWL_STYLE, (int)windowStyle & ~WS_MAXIMIZEBOX);
+            int windowStyle = GetWindowLongPtr(hwnd, GWL_STYLE);
+            SetWindowLongPtr(hwnd, GWL_STYLE, windowStyle & ~WS_MAXIMIZEBOX);
 
         }
 
@@ -720,7 +720,7 @@ namespace SnmpEnabler
                 CommunityString = this.tbRoCommunityString.Text
             };
 
-            snmpConfigurationSettings.PermittedHosts.AddRange(this.elbHosts.Items.AsEnumerable<string>());
+            snmpConfigurationSettings.PermittedHosts.AddRange(this.elbHosts.Items);
             string domain = "";
             string login = "";
             if (tbLogin.Text.Contains("\\"))

@@ -293,8 +293,7 @@ namespace SnmpEnabler
             {
                 if (_imageUrl.Trim().Length > 0)
                 {
-                    Uri requestUri;
-                    requestUri = new Uri(_imageUrl);
+                    Uri requestUri = new Uri(_imageUrl);
 
                     _image = new BitmapImage();
                     _image.BeginInit();
@@ -351,7 +350,7 @@ namespace SnmpEnabler
                         requestUri = new Uri("pack://application:,,,/images/share_facebook.gif");
                     }
 
-                    if (requestUri != (Uri)null)
+                    if (requestUri != null)
                         _image = new BitmapImage(requestUri);
 
                     Unwire();
@@ -709,8 +708,7 @@ namespace SnmpEnabler
 
                             if (ele.HasAttribute("lastupdate"))
                             {
-                                string dstring = string.Empty;
-                                dstring = ele.GetAttribute("lastupdate").Trim();
+                                string dstring = ele.GetAttribute("lastupdate").Trim();
                                 DateTime.TryParse(dstring, out _lastUpdated);
                             }
                         }

@@ -53,7 +53,7 @@ namespace SnmpEnabler.Controls
 		{
 			get
 			{
-				IEnumerable<string> failedIps = allItems.Where<ProcessLogEntry>(failedIpsEntries => failedIpsEntries.Status == ProcessLogStatus.LoginFailed || failedIpsEntries.Status == ProcessLogStatus.ConfiguringFailed || failedIpsEntries.Status == ProcessLogStatus.StartingFailed || failedIpsEntries.Status == ProcessLogStatus.Failed || failedIpsEntries.Status == ProcessLogStatus.NotResponding).Select<ProcessLogEntry, string>(failedIpsEntries => failedIpsEntries.IP);
+				IEnumerable<string> failedIps = allItems.Where(failedIpsEntries => failedIpsEntries.Status == ProcessLogStatus.LoginFailed || failedIpsEntries.Status == ProcessLogStatus.ConfiguringFailed || failedIpsEntries.Status == ProcessLogStatus.StartingFailed || failedIpsEntries.Status == ProcessLogStatus.Failed || failedIpsEntries.Status == ProcessLogStatus.NotResponding).Select(failedIpsEntries => failedIpsEntries.IP);
 				List<string> failedIPs = new List<string>(failedIps);
 
 				return failedIPs;
@@ -126,7 +126,7 @@ namespace SnmpEnabler.Controls
 
 				if (lastMessagesForIp.Count > 0)
 				{
-					allItems.AddRange(lastMessagesForIp.Values.AsEnumerable<ProcessLogEntry>());
+					allItems.AddRange(lastMessagesForIp.Values);
 					ProcessLogsForDisplaying();
 
 
@@ -324,7 +324,7 @@ namespace SnmpEnabler.Controls
 				//create tool tip
 				ProcessLogEntry entry = listItem.Content as ProcessLogEntry;
 
-			    if (entry != null && entry.Description != null && entry.Description != null && !string.IsNullOrEmpty(entry.Description))
+			    if (entry != null && !string.IsNullOrEmpty(entry.Description))
 			    {
 			        listItem.ToolTip = new ToolTip();
 			        (listItem.ToolTip as ToolTip).Content = entry.Description;
@@ -361,7 +361,7 @@ namespace SnmpEnabler.Controls
             {
                 this._parentWindow = (from x in App.Current.Windows.Cast<Window>()
                                        where x.IsActive
-                                       select x).SingleOrDefault<Window>();
+                                       select x).SingleOrDefault();
             }
         }
 

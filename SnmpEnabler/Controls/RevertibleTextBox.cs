@@ -76,7 +76,7 @@ namespace SnmpEnabler.Controls
            }
            set
            {
-               base.Text = (string)value;
+               base.Text = value;
            }
        }
 
@@ -84,12 +84,12 @@ namespace SnmpEnabler.Controls
        {
            get
            {
-               return (string)base.Text.Trim();
+               return base.Text.Trim();
            }
 
            set
            {
-               base.Text = (string)value.Trim();
+               base.Text = value.Trim();
            }
        }
     }

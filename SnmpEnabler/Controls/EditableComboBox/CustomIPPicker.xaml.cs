@@ -95,7 +95,7 @@ namespace SnmpEnabler.Controls.EditableComboBox
         {
             if (_items.Count > 0 && string.IsNullOrEmpty(_comboBox.Text))
             {
-                _comboBox.SelectedIndex = _items.Count() - 1;
+                _comboBox.SelectedIndex = _items.Count - 1;
             }
         }
         #endregion

@@ -136,7 +136,7 @@ namespace SnmpEnabler.Controls.EditableListBox
             if (_parentWindow == null)
             {
                 _parentWindow = (from x in Application.Current.Windows.Cast<Window>()
-                                  where x.IsActive == true
+                                  where x.IsActive
                                   select x).SingleOrDefault();
             }
         }

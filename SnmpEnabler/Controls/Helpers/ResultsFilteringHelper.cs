@@ -46,9 +46,7 @@ namespace SnmpEnabler.Controls.Helpers
 
         public static IEnumerable<ProcessLogEntry> FilterResultsByCombinedFilter(IEnumerable<ProcessLogEntry> unfilteredItems, ProcessLogStatus combinedStatus)
         {
-            IEnumerable<ProcessLogEntry> filteredItems = null;
-
-            filteredItems = unfilteredItems.Where(processLogEntries => processLogEntries.Status == (combinedStatus & processLogEntries.Status));
+            IEnumerable<ProcessLogEntry> filteredItems = unfilteredItems.Where(processLogEntries => processLogEntries.Status == (combinedStatus & processLogEntries.Status));
 
             return filteredItems;
         }

@@ -120,8 +120,7 @@ namespace SnmpEnabler.Controls.InstallationFilesSpecifier
 
             if (listView.Items.Count > 0 && listView.SelectedIndex != -1)
             {
-                InstallationPathOSData selectedOSData = null;
-                selectedOSData = (InstallationPathOSData)listView.Items[listView.SelectedIndex];
+                InstallationPathOSData selectedOSData = (InstallationPathOSData)listView.Items[listView.SelectedIndex];
                 popUp.SetSelected(selectedOSData, CanAddItem());
 
                 var dialogResult = popUp.ShowDialog();

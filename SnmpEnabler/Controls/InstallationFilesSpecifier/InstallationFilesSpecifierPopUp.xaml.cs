@@ -119,7 +119,6 @@ namespace SnmpEnabler.Controls.InstallationFilesSpecifier
             InitializeComponent();
             _existingItems = existingItems;
             Array osArray = Enum.GetValues(typeof(WindowsVersion));
-            Array spArray = Enum.GetValues(typeof(WindowsServicePackVersion));
             foreach (WindowsVersion osTemp in osArray)
             {
                 if (osTemp != WindowsVersion.Undefined)
@@ -224,7 +223,7 @@ namespace SnmpEnabler.Controls.InstallationFilesSpecifier
                 try
                 {
                     WindowsVersion wVersion = ((WindowsVersionWrapper)_cboWindowsVersion.SelectedItem).OsVersion;
-                    WindowsServicePackVersion spsVersion = (WindowsServicePackVersion)InstallationPathOSData.GetServicePackFromOS(wVersion);
+                    WindowsServicePackVersion spsVersion = InstallationPathOSData.GetServicePackFromOS(wVersion);
                     _cboWindowsServicePackVersion.Items.Clear();
                     Array spArray = Enum.GetValues(typeof(WindowsServicePackVersion));
                     foreach (WindowsServicePackVersion temp in spArray)
@@ -255,7 +254,7 @@ namespace SnmpEnabler.Controls.InstallationFilesSpecifier
 
         private bool WindowsHaveFreeSP(WindowsVersion version)
         {
-            WindowsServicePackVersion spsVersion = (WindowsServicePackVersion)InstallationPathOSData.GetServicePackFromOS(version);
+            WindowsServicePackVersion spsVersion = InstallationPathOSData.GetServicePackFromOS(version);
             Array spArray = Enum.GetValues(typeof(WindowsServicePackVersion));
             int allServicePacks = 0;
             int selectedServicePacks = 0;
