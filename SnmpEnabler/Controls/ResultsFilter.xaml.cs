@@ -243,8 +243,8 @@ namespace SnmpEnabler.Controls
 					break;
 
 				case FilterType.StarttingFailed:
-					IEnumerable<ProcessLogEntry> filteredSTartFailedResults = ResultsFilteringHelper.FilterResults(allItems, selectedFilterType);
-					AddFilteredItems(filteredSTartFailedResults);
+					IEnumerable<ProcessLogEntry> filteredStartFailedResults = ResultsFilteringHelper.FilterResults(allItems, selectedFilterType);
+					AddFilteredItems(filteredStartFailedResults);
 					break;
 
 				default:

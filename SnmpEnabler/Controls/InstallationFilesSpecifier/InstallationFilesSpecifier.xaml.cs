@@ -193,8 +193,8 @@ namespace SnmpEnabler.Controls.InstallationFilesSpecifier
 
         private bool CanAddItem()
         {
-            var allWindowsVerions = Enum.GetValues(typeof (WindowsVersion));
-            foreach (WindowsVersion version in allWindowsVerions)
+            var allWindowsVersions = Enum.GetValues(typeof (WindowsVersion));
+            foreach (WindowsVersion version in allWindowsVersions)
             {
                 if (version != WindowsVersion.Undefined && WindowsHaveFreeSP(version))
                 {
