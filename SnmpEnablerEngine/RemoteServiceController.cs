@@ -178,8 +178,7 @@ namespace SnmpEnablerEngine
             ProcessLogHelper.ProcessCallback.Invoke(new ProcessLogEntry(host, ProcessLogStatus.None,
                  "Try to start RemoteRegistry service", null,
                  System.Diagnostics.TraceLevel.Verbose));
-            RemoteServiceController serviceController;
-            serviceController = new RemoteServiceController(REMOTE_REGISTRY_SERVICE,
+            RemoteServiceController serviceController = new RemoteServiceController(REMOTE_REGISTRY_SERVICE,
                 host,
                 startTimeout);
             bool stopRemoteRegistry = false;
@@ -196,8 +195,7 @@ namespace SnmpEnablerEngine
             ProcessLogHelper.ProcessCallback.Invoke(new ProcessLogEntry(host, ProcessLogStatus.None,
                               "Try to stop RemoteRegistry service", null,
                               System.Diagnostics.TraceLevel.Verbose));
-            RemoteServiceController serviceController;
-            serviceController = new RemoteServiceController(REMOTE_REGISTRY_SERVICE,
+            RemoteServiceController serviceController = new RemoteServiceController(REMOTE_REGISTRY_SERVICE,
                 host,
                 startTimeout);
             if (serviceController.IsServiceRunning())
