@@ -393,12 +393,13 @@ namespace SnmpEnablerEngine
 
         ms.Connect();
         ObjectQuery oq = new ObjectQuery("select * from Win32_OperatingSystem");
-        ManagementObjectSearcher searcher = new ManagementObjectSearcher(ms, oq);
-        ManagementObjectCollection mcol = searcher.Get();
+        using ManagementObjectSearcher searcher = new ManagementObjectSearcher(ms, oq);
+        using ManagementObjectCollection mcol = searcher.Get();
         foreach(ManagementObject mo in mcol)
         {
           productNameValue = Convert.ToString(mo["Caption"], CultureInfo.InvariantCulture);
           csdValue = Convert.ToString(mo["CSDVersion"], CultureInfo.InvariantCulture);
+          mo.Dispose();
         }
       }
     }

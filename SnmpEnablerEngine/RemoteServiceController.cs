@@ -49,7 +49,7 @@ namespace SnmpEnablerEngine
 
         private bool IsServiceRunning()
         {
-            ServiceController sc = new ServiceController(this.ServiceName, this.Host);
+            using ServiceController sc = new ServiceController(this.ServiceName, this.Host);
             return (sc.Status == ServiceControllerStatus.Running);
         }
 
@@ -57,7 +57,7 @@ namespace SnmpEnablerEngine
         {
             try
             {
-                ServiceController sc = new ServiceController(this.ServiceName, this.Host);
+                using ServiceController sc = new ServiceController(this.ServiceName, this.Host);
                 if (sc.Status != ServiceControllerStatus.Running &&
                     sc.Status != ServiceControllerStatus.StartPending)
                 {
@@ -88,7 +88,7 @@ namespace SnmpEnablerEngine
         {
             try
             {
-                ServiceController sc = new ServiceController(this.ServiceName, this.Host);
+                using ServiceController sc = new ServiceController(this.ServiceName, this.Host);
                 if (sc.Status != ServiceControllerStatus.Stopped &&
                     sc.Status != ServiceControllerStatus.StopPending)
                 {
@@ -149,7 +149,7 @@ namespace SnmpEnablerEngine
             {
                 using (RegistryKey RH = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, Host))
                 {
-                    using (RegistryKey snmpRootKey = RH.OpenSubKey(SNMP_ROOT_KEY, true))
+                    using (RegistryKey snmpRootKey = RH.OpenSubKey(SNMP_ROOT_KEY))
                     {
                         if (snmpRootKey != null)
                         {

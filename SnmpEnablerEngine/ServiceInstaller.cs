@@ -247,7 +247,7 @@ namespace SnmpEnablerEngine
                 {
                     config = File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "snmp.ua");
                 }
-                StreamWriter file = File.CreateText(string.Format("\\\\{0}\\\\{1}\\\\snmp.ua", this.DeviceInfo.Device, this.AdminSharePath));
+                using StreamWriter file = File.CreateText(string.Format("\\\\{0}\\\\{1}\\\\snmp.ua", this.DeviceInfo.Device, this.AdminSharePath));
                 foreach (string line in config)
                 {
                     file.WriteLine(line);

@@ -197,7 +197,7 @@ namespace SnmpEnablerEngine
                 Password = st.Password
             };
 
-            var ping = new Ping();
+            using var ping = new Ping();
 
             do
             {
@@ -300,10 +300,10 @@ namespace SnmpEnablerEngine
                     {
                         descriptor.StopRemoteRegistry = RemoteServiceController.EnsureRemoteRegistryAvailability(di.Device, settings.ServiceStartTimeout);
                     }
-                    StartAndConfigureService(settings, di);
+                    bool started = StartAndConfigureService(settings, di);
 
                     //if code comes here...
-                    descriptor.Result = RemoteHostDescriptor.InstallationResult.Success;
+                    descriptor.Result = started ? RemoteHostDescriptor.InstallationResult.Success : RemoteHostDescriptor.InstallationResult.Failure;
                     descriptor.Status = RemoteHostDescriptor.InstallationStatus.Finished;
                 }
                 else
@@ -324,10 +324,10 @@ namespace SnmpEnablerEngine
                     {
                         //just tries to start service
                         si.InstallServiceFeature(true);
-                        StartAndConfigureService(settings, di);
+                        bool started = StartAndConfigureService(settings, di);
 
                         //if code comes here...
-                        descriptor.Result = RemoteHostDescriptor.InstallationResult.Success;
+                        descriptor.Result = started ? RemoteHostDescriptor.InstallationResult.Success : RemoteHostDescriptor.InstallationResult.Failure;
                         descriptor.Status = RemoteHostDescriptor.InstallationStatus.Finished;
                     }
                     catch (FeatureNotFoundExeption)
@@ -720,11 +720,11 @@ namespace SnmpEnablerEngine
                     {
                         using (GetImpersonator(di, fimItem.Address))
                         {
+                            di.Device = fimItem.Address;
                             if (fimItem.ProcessHandle != null)
                             { //may occur that FIM was notified by canceling event before even start FI
                                 bool succeeded;
                                 fimItem.ProcessHandle.TerminateRemoteProcess(out succeeded);
-                                di.Device = fimItem.Address;
                             }
                             var fsi = new ServiceInstaller(di, st);
                             fsi.RevertRemoteConfiguration(fimItem.RemoteInstallPathsConfiguration);
@@ -747,13 +747,13 @@ namespace SnmpEnablerEngine
                 {
                     if (!IPParser.IsLocalIpAddress(item.Address))
                     {
-                        RevertRemoteRegistryService(item.StopRemoteRegistry, item.Address, st.RemoteProcessTimeout);
+                        RevertRemoteRegistryService(item.StopRemoteRegistry, item.Address, st.ServiceStartTimeout);
                     }
                 }
             }
         }
 
-        private void StartAndConfigureService(Settings settings, RemoteCommandExec.DeviceInformation di)
+        private bool StartAndConfigureService(Settings settings, RemoteCommandExec.DeviceInformation di)
         {
             Thread.Sleep(2000);
             RemoteCommandExec.ICommandExecutor cmdExec = null;
@@ -779,7 +779,7 @@ namespace SnmpEnablerEngine
             {
                 UpdateProgress(new ProcessLogEntry(di.Device, ProcessLogStatus.Failed, "SNMP service was marked for deletion", null,
                         System.Diagnostics.TraceLevel.Warning));
-                return;
+                return false;
             }
             //try to start service
             sc.StartService();
@@ -794,6 +794,7 @@ namespace SnmpEnablerEngine
             }
 
             UpdateProgress(new ProcessLogEntry(di.Device, ProcessLogStatus.OK, "SNMP service configured", null, System.Diagnostics.TraceLevel.Info));
+            return true;
         }
 
         private void RevertRemoteRegistryService(bool stopRemoteRegistry, string host, int startTimeout)

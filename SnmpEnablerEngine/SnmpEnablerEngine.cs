@@ -138,7 +138,7 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
             try
             {
                 RegistryKey rKey = GetRegistryKey(RootKey);
-                RegistryKey rSubKey = rKey.OpenSubKey(key);
+                using RegistryKey rSubKey = rKey.OpenSubKey(key);
                 return rSubKey != null;
             }
             catch (Exception ex)
@@ -159,7 +159,7 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
             try
             {
                 RegistryKey rKey = GetRegistryKey(RootKey);
-                RegistryKey rSubKey = rKey.OpenSubKey(key);
+                using RegistryKey rSubKey = rKey.OpenSubKey(key);
                 if (rSubKey != null)
                 {
                     object v = rSubKey.GetValue(valueName, null);
@@ -186,7 +186,7 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
             try
             {
                 RegistryKey rKey = GetRegistryKey(RootKey);
-                rKey.CreateSubKey(key);
+                rKey.CreateSubKey(key)?.Close();
             }
             catch (Exception ex)
             {
@@ -224,7 +224,7 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
             try
             {
                 RegistryKey rKey = GetRegistryKey(RootKey);
-                RegistryKey rSubKey = rKey.OpenSubKey(key);
+                using RegistryKey rSubKey = rKey.OpenSubKey(key);
                 if (rSubKey != null)
                 {
                     if (rSubKey.GetSubKeyNames().Length > 0)
@@ -256,7 +256,7 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
             try
             {
                 RegistryKey rKey = GetRegistryKey(RootKey);
-                RegistryKey rSubKey = rKey.OpenSubKey(key);
+                using RegistryKey rSubKey = rKey.OpenSubKey(key);
                 if (rSubKey != null)
                 {
                     if (rSubKey.GetValueNames().Length > 0)
@@ -292,7 +292,7 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
             try
             {
                 RegistryKey rKey = GetRegistryKey(RootKey);
-                RegistryKey rSubKey = rKey.OpenSubKey(key);
+                using RegistryKey rSubKey = rKey.OpenSubKey(key);
                 if (rSubKey != null)
                 {
                     object o = rSubKey.GetValue(valueName, null);
@@ -329,7 +329,7 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
             try
             {
                 RegistryKey rKey = GetRegistryKey(RootKey);
-                RegistryKey rSubKey = rKey.CreateSubKey(key);
+                using RegistryKey rSubKey = rKey.CreateSubKey(key);
                 if (rSubKey != null)
                 {
                     rSubKey.SetValue(valueName, value, ValueType);
@@ -355,7 +355,7 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
             try
             {
                 RegistryKey rKey = GetRegistryKey(RootKey);
-                RegistryKey rSubKey = rKey.CreateSubKey(key, RegistryKeyPermissionCheck.Default);
+                using RegistryKey rSubKey = rKey.CreateSubKey(key, RegistryKeyPermissionCheck.Default);
                 if (rSubKey != null)
                 {
                     rSubKey.SetValue(valueName, value, ValueType);
@@ -377,7 +377,7 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
         {
             try
             {
-                RegistryKey rKey = GetRegistryKey(RootKey).OpenSubKey(key, true);
+                using RegistryKey rKey = GetRegistryKey(RootKey).OpenSubKey(key, true);
                 if (rKey != null)
                 {
                     rKey.DeleteValue(valueName, false);

@@ -50,6 +50,9 @@ namespace SnmpEnabler.Tests
         [InlineData("192.168.1.77/26", 64, "192.168.1.64", "192.168.1.127")] // a CIDR prefix that is not a multiple of 8
         [InlineData("10.0.0.1*", 110, "10.0.0.10", "10.0.0.109")] // a digit and a star take the suffixes 00 to 09 too
         [InlineData("fe80:0:0:?", 16, "fe80::", "fe80:0:0:f::")] // an IPv6 wildcard of fewer words ends in zero words
+        [InlineData("::1?", 16, "::10", "::1f")] // a double colon at the start of an IPv6 wildcard
+        [InlineData("fe80:?::", 16, "fe80::", "fe80:f::")] // a double colon at the end of an IPv6 wildcard
+        [InlineData("10.0.0.1?*", 100, "10.0.0.100", "10.0.0.199")] // every entry the first expansion leaves with a wildcard
         public void GetIPs_RangeBounds(string input, int count, string first, string last)
         {
             string[] ips = IPParser.GetIPs(input, false);
@@ -59,12 +62,33 @@ namespace SnmpEnabler.Tests
             Assert.Equal(last, ips.Last());
         }
 
-        [Fact]
-        public void IPAddressRange_CountsAnIPv6RangeAcrossTheLow64Bits()
+        [Theory]
+        [InlineData("fe80::ffff:ffff:ffff:fffe", "fe80:0:0:1::1", 4)] // an IPv6 range across the low 64 bits
+        [InlineData("0.0.0.0", "255.255.255.255", 4294967296)] // the whole IPv4 address space
+        public void IPAddressRange_Count(string from, string to, decimal count)
         {
-            var range = new IPAddressRange(IPAddress.Parse("fe80::ffff:ffff:ffff:fffe"), IPAddress.Parse("fe80:0:0:1::1"), false);
+            var range = new IPAddressRange(IPAddress.Parse(from), IPAddress.Parse(to), false);
 
-            Assert.Equal(4m, range.Count);
+            Assert.Equal(count, range.Count);
+        }
+
+        [Fact]
+        public void IPHelper_ParseCIDRMaskString_WithoutSlashLeavesTheOutputsNull()
+        {
+            IPAddress ip, mask;
+            IPHelper.ParseCIDRMaskString("10.0.0.1", out ip, out mask);
+
+            Assert.Null(ip);
+            Assert.Null(mask);
+        }
+
+        [Fact]
+        public void IPHelper_GetBroadcastAddress_LeavesTheCallersMaskAsItIs()
+        {
+            byte[] mask = { 255, 255, 255, 0 };
+            IPHelper.GetBroadcastAddress(new byte[] { 10, 0, 0, 1 }, mask);
+
+            Assert.Equal(IPAddress.Parse("10.0.0.255"), IPHelper.GetBroadcastAddress(new byte[] { 10, 0, 0, 1 }, mask));
         }
     }
 

@@ -112,7 +112,7 @@ namespace ValteMex.Common.Net
                             uTo += temp;
                         }
 
-                        _count = (uTo - uFrom + 1);
+                        _count = ((Decimal)uTo - uFrom + 1);
                     }
                     // IPv6
                     else if (_from.AddressFamily == AddressFamily.InterNetworkV6)

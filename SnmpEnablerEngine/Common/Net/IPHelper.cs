@@ -115,6 +115,8 @@ namespace ValteMex.Common.Net
             string workingString = ipAndMask.Trim();
 
             int index = workingString.IndexOf("/");
+            if (index < 0)
+                return;
             string ipStr = workingString.Substring(0, index);
             if (IPAddress.TryParse(ipStr.Trim(), out ip))
             {
@@ -439,7 +441,8 @@ namespace ValteMex.Common.Net
             if (ipBytes.Length != maskBytes.Length)
                 throw new ArgumentException("Array lengths do not match.");
             
-            // set up the negative mask
+            // set up the negative mask, leaving the caller's array as it is
+            maskBytes = (byte[])maskBytes.Clone();
             for (int i = 0; i < maskBytes.Length; i++)
             {
                 maskBytes[i] = (byte)~maskBytes[i];
@@ -765,8 +768,8 @@ namespace ValteMex.Common.Net
             string v6String = IPv6Address.Trim();
 
             int index = 0;
-            string preDoubleColon = "";
-            string postDoubleColon = "";
+            string preDoubleColon = "0000"; // a double colon at the start or end stands for zero words there
+            string postDoubleColon = "0000";
             string expandedAddress = "";
 
             if (v6String.Contains("::"))
@@ -777,7 +780,7 @@ namespace ValteMex.Common.Net
                     preDoubleColon = v6String.Substring(0, index);
 
                 // parse out any char's after the double colons
-                if (index + 1 < v6String.Length)
+                if (index + 2 < v6String.Length)
                     postDoubleColon = v6String.Substring(index + 2);
 
                 string[] preWords = preDoubleColon.Split(':');
@@ -1051,7 +1054,7 @@ namespace ValteMex.Common.Net
                     result.Remove(strCur);
                     List<string> temp = Parsev4Octet(strCur);
                     result.AddRange(temp);
-                    break;
+                    i--;
                 }
             }
                     

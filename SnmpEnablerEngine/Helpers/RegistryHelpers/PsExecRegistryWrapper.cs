@@ -287,7 +287,8 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
             var type = parts[typeIndex].Trim();
             if (type == "REG_DWORD" || type == "REG_QWORD")
             {
-                var number = int.Parse(parts[typeIndex + 1].Remove(0, 2), NumberStyles.AllowHexSpecifier);
+                var hex = parts[typeIndex + 1].Remove(0, 2);
+                long number = type == "REG_QWORD" ? long.Parse(hex, NumberStyles.AllowHexSpecifier) : int.Parse(hex, NumberStyles.AllowHexSpecifier);
                 parts[typeIndex + 1] = number.ToString();
             }
         }
@@ -355,6 +356,7 @@ namespace SnmpEnablerEngine.Helpers.RegistryHelpers
                     type = "REG_SZ";
                     break;
                 case RegistryValueKind.ExpandString:
+                    type = "REG_EXPAND_SZ";
                     break;
             }
             return type;
