@@ -222,8 +222,9 @@ namespace SnmpEnabler
                         panel.Children.Add(tabHeaderUpdateImage);
                         break;
                     case WebBug.TextRelation.ImageLeftOfText:
-                        panel.Children.Add(tabHeaderText);
+                        panel.Orientation = System.Windows.Controls.Orientation.Horizontal;
                         panel.Children.Add(tabHeaderUpdateImage);
+                        panel.Children.Add(tabHeaderText);
                         break;
                     case WebBug.TextRelation.Overlay:
                         panel.Orientation = System.Windows.Controls.Orientation.Vertical;

@@ -37,8 +37,11 @@ namespace SnmpEnabler
                 if (_hasManifest)
                     return true;
 
-                _hash = CreateUserHash();
-                _urlManifest = _urlManifest.Replace("userhash=", "userhash=" + _hash);
+                if (_hash.Length == 0)
+                {
+                    _hash = CreateUserHash();
+                    _urlManifest = _urlManifest.Replace("userhash=", "userhash=" + _hash);
+                }
                 GetManifestFile();
                 return _hasManifest;
             }
@@ -106,7 +109,7 @@ namespace SnmpEnabler
                 }
 
                 var uri = _shareUrl + qstring;
-                SendWebRequest(uri);
+                SendWebRequest(uri)?.Close();
                 _lastShareSync = DateTime.Now;
             }
         }
@@ -405,7 +408,7 @@ namespace SnmpEnabler
                             _key = ele.GetAttribute("type").Trim();
 
                         if (ele.HasChildNodes)
-                            foreach (XmlElement cele in ele.ChildNodes)
+                            foreach (XmlElement cele in ele.ChildNodes.OfType<XmlElement>())
                             {
                                 if (cele != null)
                                 {
@@ -503,7 +506,7 @@ namespace SnmpEnabler
                         subject = subject.Replace(" & ", " and ");
                         body = body.Replace(" & ", " and ");
 
-                        shareUrl = string.Format("mailto:?subject={0}&body={1}", subject, body);
+                        shareUrl = string.Format("mailto:?subject={0}&body={1}", Uri.EscapeDataString(subject), Uri.EscapeDataString(body));
                     }
                     else
                         shareUrl = _url;

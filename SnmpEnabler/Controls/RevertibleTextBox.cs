@@ -29,11 +29,11 @@ namespace SnmpEnabler.Controls
        protected override void OnInitialized(EventArgs e)
        {
            base.OnInitialized(e);
+           _oldForeground = Foreground;
+           _oldFontSize = FontSize;
            if (!string.IsNullOrEmpty(_revertibleText))
            {
                InputedText = _revertibleText;
-               _oldForeground = Foreground;
-               _oldFontSize = FontSize;
                Foreground = _tipForeground;
                FontSize = _tipFontSize;
            }

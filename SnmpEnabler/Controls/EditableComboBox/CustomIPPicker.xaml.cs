@@ -124,7 +124,7 @@ namespace SnmpEnabler.Controls.EditableComboBox
 			{
 				IsFile(entry);
 
-				if (_items.Count >= _maxItemCount)
+				if (_items.Count >= _maxItemCount && !_items.Contains(entry))
 				{
 					_items.RemoveAt(0);
 				}

@@ -90,7 +90,7 @@ namespace SnmpEnabler.Controls.EditableListBox
 			}
 			catch (Exception)
 			{
-				MessageBox.Show(this, string.Format("Address {0} is not a valid IP address. Please see the documentation to find the list of possible inputs.", _tblParameterName.Text), "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+				MessageBox.Show(this, string.Format("Address {0} is not a valid IP address. Please see the documentation to find the list of possible inputs.", _tbParameterValue.Text), "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
 				return false;
 			}
 
@@ -102,7 +102,7 @@ namespace SnmpEnabler.Controls.EditableListBox
 
 			if (ips != null && ips.Length <= 0)
 			{
-				MessageBox.Show(this, string.Format("Address {0} is not a valid IP address. Please see the documentation to find the list of possible inputs.", _tblParameterName.Text), "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+				MessageBox.Show(this, string.Format("Address {0} is not a valid IP address. Please see the documentation to find the list of possible inputs.", _tbParameterValue.Text), "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
 				return false;
 			}
 		

@@ -131,6 +131,7 @@ namespace SnmpEnabler.Controls.InstallationFilesSpecifier
                     selectedOSData = popUp.OSData;
                     _items.RemoveAt(originalItemIndex);
                     _items.Insert(originalItemIndex, selectedOSData);
+                    btnAdd.IsEnabled = CanAddItem();
                 }
             }
         }

@@ -104,9 +104,9 @@ namespace SnmpEnabler.Controls.InstallationFilesSpecifier
 
                 _tbPath.Text = data.InstallPath;
             }
-            catch
+            catch (Exception ex)
             {
-                
+                App.Log.Error("InstallationFilesSpecifierPopUp", ex);
             }
         }
 
